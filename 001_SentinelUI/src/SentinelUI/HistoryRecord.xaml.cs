@@ -1,0 +1,23 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media.Animation;
+using System.Windows.Interop;
+using HistoryTools;
+using Common;
+using Microsoft.Win32;
+using Hardcodet.Wpf.TaskbarNotification;
+
+namespace SentinelUI
+{
+    /// <summary>
+    /// Interaction logic for HistoryRecord.xaml
+    /// </summary>
+    public partial class HistoryRecord : UserControl
+    {
+        public HistoryRecord()
+        {
+            // All content comes from HistoryRecord.xaml; the constructor only loads it.
+            this.InitializeComponent();
+        }
+    }
+}
