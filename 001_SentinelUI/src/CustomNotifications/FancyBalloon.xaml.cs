@@ -42,7 +42,7 @@ namespace CustomNotifications
             InitializeComponent();
             // Without this handler the tray icon would close the popup at once and the fade-out
             // would never be seen.
-            Hardcodet.Wpf.TaskbarNotification.TaskbarIcon.AddBalloonClosingHandler(this, OnBalloonClosing);
+            H.NotifyIcon.TaskbarIcon.AddBalloonClosingHandler(this, OnBalloonClosing);
         }
 
         private void OnBalloonClosing(object sender, RoutedEventArgs e)
@@ -60,7 +60,7 @@ namespace CustomNotifications
         /// </summary>
         private void imgClose_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            Hardcodet.Wpf.TaskbarNotification.TaskbarIcon.GetParentTaskbarIcon(this).CloseBalloon();
+            H.NotifyIcon.TaskbarIcon.GetParentTaskbarIcon(this).CloseBalloon();
         }
 
         /// <summary>
@@ -73,7 +73,7 @@ namespace CustomNotifications
             if (isClosing) return;
 
             //the tray icon assigned this attached property to simplify access
-            Hardcodet.Wpf.TaskbarNotification.TaskbarIcon taskbarIcon = Hardcodet.Wpf.TaskbarNotification.TaskbarIcon.GetParentTaskbarIcon(this);
+            H.NotifyIcon.TaskbarIcon taskbarIcon = H.NotifyIcon.TaskbarIcon.GetParentTaskbarIcon(this);
             // Only reached before closing starts; once isClosing is set, hovering no longer holds
             // the balloon open.
             taskbarIcon.ResetBalloonCloseTimer();
@@ -98,7 +98,7 @@ namespace CustomNotifications
             WindowCommands.RestoreWindow();
             // Goes through the tray icon rather than the popup so the closing event fires and the
             // fade-out runs.
-            Hardcodet.Wpf.TaskbarNotification.TaskbarIcon.GetParentTaskbarIcon(this).CloseBalloon();
+            H.NotifyIcon.TaskbarIcon.GetParentTaskbarIcon(this).CloseBalloon();
         }
 
     }

@@ -29,7 +29,7 @@ namespace CustomNotifications
             InitializeComponent();
             // Registering here lets OnBalloonClosing mark the close as handled, so the FadeOut
             // storyboard runs before the popup is closed.
-            Hardcodet.Wpf.TaskbarNotification.TaskbarIcon.AddBalloonClosingHandler(this, OnBalloonClosing);
+            H.NotifyIcon.TaskbarIcon.AddBalloonClosingHandler(this, OnBalloonClosing);
         }
 
         private void OnBalloonClosing(object sender, RoutedEventArgs e)
@@ -47,7 +47,7 @@ namespace CustomNotifications
         /// </summary>
         private void imgClose_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            Hardcodet.Wpf.TaskbarNotification.TaskbarIcon.GetParentTaskbarIcon(this).CloseBalloon();
+            H.NotifyIcon.TaskbarIcon.GetParentTaskbarIcon(this).CloseBalloon();
         }
 
         /// <summary>
@@ -60,7 +60,7 @@ namespace CustomNotifications
             if (isClosing) return;
 
             //the tray icon assigned this attached property to simplify access
-            Hardcodet.Wpf.TaskbarNotification.TaskbarIcon taskbarIcon = Hardcodet.Wpf.TaskbarNotification.TaskbarIcon.GetParentTaskbarIcon(this);
+            H.NotifyIcon.TaskbarIcon taskbarIcon = H.NotifyIcon.TaskbarIcon.GetParentTaskbarIcon(this);
             // Hovering restarts the tray icon's close countdown, so the balloon stays open while
             // the pointer is over it.
             taskbarIcon.ResetBalloonCloseTimer();
@@ -87,7 +87,7 @@ namespace CustomNotifications
             SentinelUI.Core.CurrentWindow.Show();
             SentinelUI.Core.CurrentWindow.Activate();
             // Closing last means the FadeOut animation still plays after the window is restored.
-            Hardcodet.Wpf.TaskbarNotification.TaskbarIcon.GetParentTaskbarIcon(this).CloseBalloon();
+            H.NotifyIcon.TaskbarIcon.GetParentTaskbarIcon(this).CloseBalloon();
         }
     }
 }

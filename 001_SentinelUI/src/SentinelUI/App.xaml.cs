@@ -8,7 +8,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.IO;
 using System.Reflection;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Security.AccessControl;
@@ -173,8 +173,8 @@ namespace SentinelUI
             communicatorPipeServer.OnDisconnect += (() =>
             {
                 // for some reason communicator pipe disconnected
-                States.RemoveFlag(this.currentState, TrayState.OnlineFlag);
-                States.AddFlag(this.currentState, TrayState.OfflineFlag);
+                this.currentState = States.RemoveFlag(this.currentState, TrayState.OnlineFlag);
+                this.currentState = States.AddFlag(this.currentState, TrayState.OfflineFlag);
             });
             communicatorPipeServer.MessageReceived += this.pipeServer_MessageReceived;
             Core.AfterInitialization += () =>

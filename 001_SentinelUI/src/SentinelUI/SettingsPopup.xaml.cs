@@ -3,14 +3,13 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Interop;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using System.Net.Sockets;
 using Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SentinelUI.Enums;
 
 namespace SentinelUI
 {

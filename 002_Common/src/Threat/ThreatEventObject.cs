@@ -7,7 +7,7 @@ using System.Linq;
 using System.Text;
 using System.Data.Linq;
 using System.Data.Linq.Mapping;
-using Common.Agent.AgentEvents;
+using static Common.Agent.AgentEvents;
 
 namespace Common.Threat
 {
