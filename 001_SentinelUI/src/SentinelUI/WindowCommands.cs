@@ -23,7 +23,10 @@ namespace SentinelUI
         {
             MainWindow window = Core.CurrentWindow;
             window.MyNotifyIcon.Dispose();
-            window.Close();
+            // On shutdown WPF has closed the window before Application_Exit, and a second Close
+            // throws.
+            if (PresentationSource.FromVisual(window) != null)
+                window.Close();
         }
     }
 }
