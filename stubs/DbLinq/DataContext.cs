@@ -17,7 +17,6 @@ namespace DbLinq.Data.Linq
     public class DataContext : IDisposable
     {
         private readonly IDbConnection connection;
-        private readonly Dictionary<Type, object> tables = new Dictionary<Type, object>();
         private readonly List<object> inserts = new List<object>();
         private readonly List<object> changed = new List<object>();
 
@@ -32,13 +31,7 @@ namespace DbLinq.Data.Linq
 
         public Table<T> GetTable<T>() where T : class
         {
-            object table;
-            if (!tables.TryGetValue(typeof(T), out table))
-            {
-                table = new Table<T>(this);
-                tables[typeof(T)] = table;
-            }
-            return (Table<T>)table;
+            return new Table<T>(this);
         }
 
         public int ExecuteCommand(string command)
