@@ -19,6 +19,7 @@ namespace DbLinq.Data.Linq
         private readonly IDbConnection connection;
         private readonly List<object> inserts = new List<object>();
         private readonly List<object> changed = new List<object>();
+        private bool disposed;
 
         /// <summary>
         /// The connection stays the caller's: it is opened for each command when closed and closed
@@ -82,10 +83,11 @@ namespace DbLinq.Data.Linq
         }
 
         /// <summary>
-        /// Releases nothing: queries returned from inside a using block can still be enumerated.
+        /// Ends the context: a query made through it can no longer be enumerated.
         /// </summary>
         public void Dispose()
         {
+            disposed = true;
         }
 
         internal void QueueInsert(object entity)
@@ -126,6 +128,8 @@ namespace DbLinq.Data.Linq
 
         private TResult Run<TResult>(Func<IDbCommand, TResult> action)
         {
+            if (disposed)
+                throw new ObjectDisposedException(GetType().Name);
             bool wasClosed = connection.State == ConnectionState.Closed;
             if (wasClosed)
                 connection.Open();

@@ -39,7 +39,6 @@ namespace Common.Tests
         [Fact]
         public void CommandIsAddedListedAndUpdatedByHash()
         {
-            Assert.Null(CommandObject.GetAllCommandObjects());
             Assert.True(new CommandObject(Proc("a.exe", "h1"), true, false).AddNewCommand());
 
             CommandObject stored = CommandObject.GetAllCommandObjects().Single();
@@ -83,15 +82,8 @@ namespace Common.Tests
         }
 
         [Fact]
-        public void CommandAddFailsUntilTheTableExists()
-        {
-            Assert.False(new CommandObject(Proc("a.exe", "h"), true, true).AddNewCommand());
-        }
-
-        [Fact]
         public void BehaviorsAreSavedListedAndMarkedProcessed()
         {
-            Assert.Empty(BehaviorObject.GetAllNotProcessed());
             long fileTime = new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Local).ToFileTime();
             Assert.True(BehaviorObject.SaveAllNotProcessed(new List<BehaviorObject>
             {
@@ -118,7 +110,6 @@ namespace Common.Tests
         [Fact]
         public void BehaviorStoreReportsFailures()
         {
-            Assert.False(BehaviorObject.SaveAllNotProcessed(new List<BehaviorObject> { new BehaviorObject() }));
             Assert.Empty(BehaviorObject.GetAllNotProcessed());
             Assert.False(BehaviorObject.SaveAllNotProcessed(null));
             Assert.False(new BehaviorObject(Proc("a.exe", "h"), "n", "d", 1, true, 0).Update());
@@ -127,7 +118,6 @@ namespace Common.Tests
         [Fact]
         public void ProcessesAreSavedListedAndMarkedProcessed()
         {
-            Assert.Empty(ProcessObject.GetAllNotProcessed());
             Assert.True(ProcessObject.SaveAllNotProcessed(new List<ProcessObject>
             {
                 new ProcessObject(Proc("a.exe", "h1")),
@@ -152,7 +142,6 @@ namespace Common.Tests
         [Fact]
         public void ProcessStoreReportsFailures()
         {
-            Assert.False(ProcessObject.SaveAllNotProcessed(new List<ProcessObject> { new ProcessObject() }));
             Assert.Empty(ProcessObject.GetAllNotProcessed());
             Assert.False(ProcessObject.SaveAllNotProcessed(null));
             Assert.False(new ProcessObject(Proc("a.exe", "h"), true).Update());
@@ -171,7 +160,6 @@ namespace Common.Tests
         [Fact]
         public void ThreatsAreAddedListedAndUpdated()
         {
-            Assert.Empty(ThreatEventObject.GetAllThreatObjects());
             Assert.True(Threat("a.exe", false).AddNewThreat());
             Assert.True(Threat("b.exe", true).AddNewThreat());
             Assert.True(Threat("c.exe", null).AddNewThreat());

@@ -346,7 +346,8 @@ namespace Common.Behavior
                               where b.IsProcessed == false
                               select b;
 
-                    return res;
+                    // Read before the context is disposed at the end of the using block.
+                    return res.ToList().AsQueryable();
                 }
             }
             catch
@@ -364,12 +365,13 @@ namespace Common.Behavior
         {
             try
             {
-                // The table is not created here, so it must already exist. Each item is inserted
-                // with its own IsProcessed value, and nothing here sets it. A null list throws
+                // The table is created here when it is missing. Each item is inserted with its own
+                // IsProcessed value, and nothing here sets it. A null list throws
                 // inside the try and returns false; an empty list submits nothing and returns
                 // true.
                 using (Database db = new Database(new SQLiteConnection("Data Source=|DataDirectory|senagent.sqlite;Version=3;Pooling=True;Max Pool Size=100;Cache Size=3000;FailIfMissing=False;UTF8Encoding=True;Compress=True;")))
                 {
+                    CheckIfTableExist(db);
                     foreach (var b in BehaviorsBatch)
                     {
                         db.BehaviorObject.InsertOnSubmit(b);
@@ -461,8 +463,8 @@ namespace Common.Behavior
             // Braces in behavior_desc and proc_file_path become square brackets, so "a{1}" is
             // shown as "a[1]".
             return String.Format("BehaviorObject - BehaviorDesc:{0}, BehaviorID: {1}, BehaviorName: {2}, BehaviorObjectID: {3}, IsProcessed: {4}, ProcFilePath: {5}, ProcHash: {6}, ProcId: {7}, ProcName: {8}, TimeStamp: {9}",
-                behavior_desc.Replace("{", "[").Replace("}", "]"), behavior_id.ToString(), behavior_name, BehaviorObjectID.ToString(), IsProcessed.ToString(),
-                proc_file_path.Replace("{", "[").Replace("}", "]"), proc_hash, proc_id.ToString(), proc_name, _timestamp.ToString());
+                (behavior_desc ?? string.Empty).Replace("{", "[").Replace("}", "]"), behavior_id.ToString(), behavior_name, BehaviorObjectID.ToString(), IsProcessed.ToString(),
+                (proc_file_path ?? string.Empty).Replace("{", "[").Replace("}", "]"), proc_hash, proc_id.ToString(), proc_name, _timestamp.ToString());
         }
     }
 }

@@ -377,7 +377,8 @@ namespace Common.Command
                     if (result.Count() == 0)
                         return null;
 
-                    return result;
+                    // Read before the context is disposed at the end of the using block.
+                    return result.ToList().AsQueryable();
                 }
             }
             catch (Exception)
@@ -394,11 +395,11 @@ namespace Common.Command
         {
             try
             {
-                // Does not create the table, so it must already exist, as GetAllCommandObjects
-                // ensures. Any failure, including a missing table, is swallowed and reported as
+                // Creates the table when it is missing. Any failure is swallowed and reported as
                 // false.
                 using (Database db = new Database(new SQLiteConnection("Data Source=|DataDirectory|senagent.sqlite;Version=3;Pooling=True;Max Pool Size=100;Cache Size=3000;FailIfMissing=False;UTF8Encoding=True;Compress=True;")))
                 {
+                    CheckIfTableExist(db);
                     db.CommandObject.InsertOnSubmit(this);
                     // The insert runs only here. CommandObjectId is left to SQLite.
                     db.SubmitChanges();

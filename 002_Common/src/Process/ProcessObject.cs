@@ -223,7 +223,8 @@ namespace Common.Process
                 using (Database db = new Database(new System.Data.SQLite.SQLiteConnection(DBConnectionString)))
                 {
                     CheckIfTableExist(db);
-                    return from b in db.ProcessObject where b.IsProcessed == false select b;
+                    // Read before the context is disposed at the end of the using block.
+                    return (from b in db.ProcessObject where b.IsProcessed == false select b).ToList().AsQueryable();
                 }
             }
             catch (Exception)
@@ -243,7 +244,7 @@ namespace Common.Process
             {
                 using (Database db = new Database(new System.Data.SQLite.SQLiteConnection(DBConnectionString)))
                 {
-
+                    CheckIfTableExist(db);
                     foreach (ProcessObject s in ProcessBatch)
                     {
                         db.ProcessObject.InsertOnSubmit(s);

@@ -371,9 +371,9 @@ namespace Common.Threat
         private static PropertyChangingEventArgs emptyChangingEventArgs = new PropertyChangingEventArgs(string.Empty);
 
         /// <summary>
-        /// Runs before each read so that a fresh database file gets its table, while an existing
-        /// table and its rows stay untouched. The column layout must stay in line with the Column
-        /// attributes above, because the mapping neither creates nor alters tables.
+        /// Runs before each read and insert so that a fresh database file gets its table, while an
+        /// existing table and its rows stay untouched. The column layout must stay in line with the
+        /// Column attributes above, because the mapping neither creates nor alters tables.
         /// </summary>
         private static void CheckIfTableExist(Database db)
         {
@@ -393,7 +393,8 @@ namespace Common.Threat
                 using (Database db = new Database(new System.Data.SQLite.SQLiteConnection(DBConnectionString)))
                 {
                     CheckIfTableExist(db);
-                    return from b in db.ThreatEvent select b;
+                    // Read before the context is disposed at the end of the using block.
+                    return (from b in db.ThreatEvent select b).ToList().AsQueryable();
                 }
             }
             catch (Exception)
@@ -412,7 +413,7 @@ namespace Common.Threat
                     CheckIfTableExist(db);
                     // Rows whose IsProcessed is null do not equal false, so they are not listed as
                     // unprocessed.
-                    return from b in db.ThreatEvent where b.IsProcessed == false select b;
+                    return (from b in db.ThreatEvent where b.IsProcessed == false select b).ToList().AsQueryable();
                 }
             }
             catch (Exception)
@@ -431,7 +432,7 @@ namespace Common.Threat
             {
                 using (Database db = new Database(new System.Data.SQLite.SQLiteConnection(DBConnectionString)))
                 {
-
+                    CheckIfTableExist(db);
                     db.ThreatEvent.InsertOnSubmit(this);
                     db.SubmitChanges();
                 }
