@@ -45,13 +45,13 @@ namespace Common.Command
 
         private Nullable<bool> _monitorOnly;
 
-        private string _proCfIlePath;
+        private string _procFilePath;
 
-        private string _proChAsh;
+        private string _procHash;
 
-        private Nullable<int> _proCid;
+        private Nullable<int> _procId;
 
-        private string _proCnAme;
+        private string _procName;
 
         private Nullable<bool> _shouldShutdown;
 
@@ -202,77 +202,77 @@ namespace Common.Command
             }
         }
 
-        [Column(Storage = "_proCfIlePath", Name = "proc_file_path", DbType = "TEXT", AutoSync = AutoSync.Never)]
+        [Column(Storage = "_procFilePath", Name = "proc_file_path", DbType = "TEXT", AutoSync = AutoSync.Never)]
         [DebuggerNonUserCode]
         public string proc_file_path
         {
             get
             {
-                return this._proCfIlePath;
+                return this._procFilePath;
             }
             set
             {
-                if ((this._proCfIlePath != value))
+                if ((this._procFilePath != value))
                 {
                     this.SendPropertyChanging();
-                    this._proCfIlePath = value;
+                    this._procFilePath = value;
                     this.SendPropertyChanged("proc_file_path");
                 }
             }
         }
 
-        [Column(Storage = "_proChAsh", Name = "proc_hash", DbType = "TEXT", AutoSync = AutoSync.Never)]
+        [Column(Storage = "_procHash", Name = "proc_hash", DbType = "TEXT", AutoSync = AutoSync.Never)]
         [DebuggerNonUserCode]
         public string proc_hash
         {
             get
             {
-                return this._proChAsh;
+                return this._procHash;
             }
             set
             {
-                if ((this._proChAsh != value))
+                if ((this._procHash != value))
                 {
                     this.SendPropertyChanging();
-                    this._proChAsh = value;
+                    this._procHash = value;
                     this.SendPropertyChanged("proc_hash");
                 }
             }
         }
 
-        [Column(Storage = "_proCid", Name = "proc_id", DbType = "INTEGER", AutoSync = AutoSync.Never)]
+        [Column(Storage = "_procId", Name = "proc_id", DbType = "INTEGER", AutoSync = AutoSync.Never)]
         [DebuggerNonUserCode]
         public Nullable<int> proc_id
         {
             get
             {
-                return this._proCid;
+                return this._procId;
             }
             set
             {
-                if ((this._proCid != value))
+                if ((this._procId != value))
                 {
                     this.SendPropertyChanging();
-                    this._proCid = value;
+                    this._procId = value;
                     this.SendPropertyChanged("proc_id");
                 }
             }
         }
 
-        [Column(Storage = "_proCnAme", Name = "proc_name", DbType = "TEXT", AutoSync = AutoSync.Never)]
+        [Column(Storage = "_procName", Name = "proc_name", DbType = "TEXT", AutoSync = AutoSync.Never)]
         [DebuggerNonUserCode]
         public string proc_name
         {
             get
             {
-                return this._proCnAme;
+                return this._procName;
             }
             set
             {
-                if ((this._proCnAme != value))
+                if ((this._procName != value))
                 {
                     this.SendPropertyChanging();
-                    this._proCnAme = value;
+                    this._procName = value;
                     this.SendPropertyChanged("proc_name");
                 }
             }

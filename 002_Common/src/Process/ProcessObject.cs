@@ -26,10 +26,10 @@ namespace Common.Process
         #region db
         private int _processObjectID;
         private bool _isProcessed;
-        private string _proCfIlePath;
-        private string _proChAsh;
-        private int? _proCid;
-        private string _proCnAme;
+        private string _procFilePath;
+        private string _procHash;
+        private int? _procId;
+        private string _procName;
         #endregion db
 
         #region ctor
@@ -115,67 +115,67 @@ namespace Common.Process
         /// <summary>
         /// Property names match the column names exactly.
         /// </summary>
-        [Column(Storage = "_proCfIlePath", Name = "proc_file_path", DbType = "TEXT", AutoSync = System.Data.Linq.Mapping.AutoSync.Never)]
+        [Column(Storage = "_procFilePath", Name = "proc_file_path", DbType = "TEXT", AutoSync = System.Data.Linq.Mapping.AutoSync.Never)]
         [global::System.Diagnostics.DebuggerNonUserCode()]
         public string proc_file_path
         {
-            get { return this._proCfIlePath; }
+            get { return this._procFilePath; }
 
             set
             {
-                if ((this._proCfIlePath != value))
+                if ((this._procFilePath != value))
                 {
                     this.SendPropertyChanging();
-                    this._proCfIlePath = value;
+                    this._procFilePath = value;
                     this.SendPropertyChanged("proc_file_path");
                 }
             }
         }
-        [Column(Storage = "_proChAsh", Name = "proc_hash", DbType = "TEXT", AutoSync = System.Data.Linq.Mapping.AutoSync.Never)]
+        [Column(Storage = "_procHash", Name = "proc_hash", DbType = "TEXT", AutoSync = System.Data.Linq.Mapping.AutoSync.Never)]
         [global::System.Diagnostics.DebuggerNonUserCode()]
         public string proc_hash
         {
-            get { return this._proChAsh; }
+            get { return this._procHash; }
 
             set
             {
-                if ((this._proChAsh != value))
+                if ((this._procHash != value))
                 {
                     this.SendPropertyChanging();
-                    this._proChAsh = value;
+                    this._procHash = value;
                     this.SendPropertyChanged("proc_hash");
                 }
             }
         }
-        [Column(Storage = "_proCid", Name = "proc_id", DbType = "INTEGER", AutoSync = System.Data.Linq.Mapping.AutoSync.Never)]
+        [Column(Storage = "_procId", Name = "proc_id", DbType = "INTEGER", AutoSync = System.Data.Linq.Mapping.AutoSync.Never)]
         [global::System.Diagnostics.DebuggerNonUserCode()]
         public int? proc_id
         {
-            get { return this._proCid; }
+            get { return this._procId; }
 
             set
             {
-                int? local = this._proCid;
+                int? local = this._procId;
                 int? local2 = value;
                 if (!((local.GetValueOrDefault() == local2.GetValueOrDefault()) && (local.HasValue == local2.HasValue)))
                 {
                     this.SendPropertyChanging();
-                    this._proCid = value;
+                    this._procId = value;
                     this.SendPropertyChanged("proc_id");
                 }
             }
         }
-        [Column(Storage = "_proCnAme", Name = "proc_name", DbType = "TEXT", AutoSync = System.Data.Linq.Mapping.AutoSync.Never)]
+        [Column(Storage = "_procName", Name = "proc_name", DbType = "TEXT", AutoSync = System.Data.Linq.Mapping.AutoSync.Never)]
         [global::System.Diagnostics.DebuggerNonUserCode()]
         public string proc_name
         {
-            get { return this._proCnAme; }
+            get { return this._procName; }
             set
             {
-                if ((this._proCnAme != value))
+                if ((this._procName != value))
                 {
                     this.SendPropertyChanging();
-                    this._proCnAme = value;
+                    this._procName = value;
                     this.SendPropertyChanged("proc_name");
                 }
             }
@@ -190,15 +190,15 @@ namespace Common.Process
 #endregion
         protected virtual void SendPropertyChanging()
         {
-            PropertyChangingEventHandler h__ = PropertyChanging;
-            if (h__ != null)
-                h__.Invoke(this, emptyChangingEventArgs);
+            PropertyChangingEventHandler handler = PropertyChanging;
+            if (handler != null)
+                handler.Invoke(this, emptyChangingEventArgs);
         }
         protected virtual void SendPropertyChanged(string propertyName)
         {
-            PropertyChangedEventHandler h__ = PropertyChanged;
-            if (h__ != null)
-                h__.Invoke(this, new PropertyChangedEventArgs(propertyName));
+            PropertyChangedEventHandler handler = PropertyChanged;
+            if (handler != null)
+                handler.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
         private static PropertyChangingEventArgs emptyChangingEventArgs = new PropertyChangingEventArgs(string.Empty);
 

@@ -366,8 +366,8 @@ namespace Common.Threat
         /// one args instance with an empty property name, so listeners learn that something is
         /// about to change but not which property.
         /// </summary>
-        protected virtual void SendPropertyChanging() { PropertyChangingEventHandler h__ = PropertyChanging; if (h__ != null) h__.Invoke(this, emptyChangingEventArgs); }
-        protected virtual void SendPropertyChanged(string propertyName) { PropertyChangedEventHandler h__ = PropertyChanged; if (h__ != null) h__.Invoke(this, new PropertyChangedEventArgs(propertyName)); }
+        protected virtual void SendPropertyChanging() { PropertyChangingEventHandler handler = PropertyChanging; if (handler != null) handler.Invoke(this, emptyChangingEventArgs); }
+        protected virtual void SendPropertyChanged(string propertyName) { PropertyChangedEventHandler handler = PropertyChanged; if (handler != null) handler.Invoke(this, new PropertyChangedEventArgs(propertyName)); }
         private static PropertyChangingEventArgs emptyChangingEventArgs = new PropertyChangingEventArgs(string.Empty);
 
         /// <summary>
