@@ -155,9 +155,7 @@ namespace Common.Process
 
             set
             {
-                int? local = this._procId;
-                int? local2 = value;
-                if (!((local.GetValueOrDefault() == local2.GetValueOrDefault()) && (local.HasValue == local2.HasValue)))
+                if ((this._procId != value))
                 {
                     this.SendPropertyChanging();
                     this._procId = value;
@@ -182,11 +180,9 @@ namespace Common.Process
         }
 
         #region events
-#pragma warning disable 109
         public event PropertyChangingEventHandler PropertyChanging;
         public event PropertyChangedEventHandler PropertyChanged;
 
-#pragma warning restore
 #endregion
         protected virtual void SendPropertyChanging()
         {
@@ -290,7 +286,7 @@ namespace Common.Process
                     var SelectQuery = from b in db.ProcessObject where b.ProcessObjectID == this.ProcessObjectID select b;
                     // Only an exact single match is updated. Otherwise the method returns false
                     // without writing.
-                    if ((SelectQuery.Count()).Equals(0) || (SelectQuery.Count()) > 1)
+                    if (SelectQuery.Count().Equals(0) || SelectQuery.Count() > 1)
                         return false;
                     ProcessObject pObject = SelectQuery.First();
                     if (pObject != null)

@@ -63,11 +63,9 @@ namespace Common.Threat
 
             set
             {
-                int? local = this._procId;
-                int? local2 = value;
                 // The change events fire only when the value really changes. Null to null counts
                 // as equal, while null to 0 counts as a change because HasValue differs.
-                if (!((local.GetValueOrDefault() == local2.GetValueOrDefault()) && (local.HasValue == local2.HasValue)))
+                if ((this._procId != value))
                 {
                     this.SendPropertyChanging();
                     this._procId = value;
@@ -131,9 +129,7 @@ namespace Common.Threat
 
             set
             {
-                int? local = this._alertType;
-                int? local2 = value;
-                if (!((local.GetValueOrDefault() == local2.GetValueOrDefault()) && (local.HasValue == local2.HasValue)))
+                if ((this._alertType != value))
                 {
                     this.SendPropertyChanging();
                     this._alertType = value;
@@ -165,9 +161,7 @@ namespace Common.Threat
 
             set
             {
-                int? local = this._fileType;
-                int? local2 = value;
-                if (!((local.GetValueOrDefault() == local2.GetValueOrDefault()) && (local.HasValue == local2.HasValue)))
+                if ((this._fileType != value))
                 {
                     this.SendPropertyChanging();
                     this._fileType = value;
@@ -183,9 +177,7 @@ namespace Common.Threat
 
             set
             {
-                int? local = this._isMitigated;
-                int? local2 = value;
-                if (!((local.GetValueOrDefault() == local2.GetValueOrDefault()) && (local.HasValue == local2.HasValue)))
+                if ((this._isMitigated != value))
                 {
                     this.SendPropertyChanging();
                     this._isMitigated = value;
@@ -205,9 +197,7 @@ namespace Common.Threat
 
             set
             {
-                bool? local = this._isProcessed;
-                bool? local2 = value;
-                if (!((local.GetValueOrDefault() == local2.GetValueOrDefault()) && (local.HasValue == local2.HasValue)))
+                if ((this._isProcessed != value))
                 {
                     this.SendPropertyChanging();
                     this._isProcessed = value;
@@ -223,9 +213,7 @@ namespace Common.Threat
 
             set
             {
-                int? local = this._score;
-                int? local2 = value;
-                if (!((local.GetValueOrDefault() == local2.GetValueOrDefault()) && (local.HasValue == local2.HasValue)))
+                if ((this._score != value))
                 {
                     this.SendPropertyChanging();
                     this._score = value;
@@ -257,9 +245,7 @@ namespace Common.Threat
 
             set
             {
-                int? local = this._sourceType;
-                int? local2 = value;
-                if (!((local.GetValueOrDefault() == local2.GetValueOrDefault()) && (local.HasValue == local2.HasValue)))
+                if ((this._sourceType != value))
                 {
                     this.SendPropertyChanging();
                     this._sourceType = value;
@@ -317,9 +303,7 @@ namespace Common.Threat
             }
             set
             {
-                int? local = this._threatType;
-                int? local2 = value;
-                if (!((local.GetValueOrDefault() == local2.GetValueOrDefault()) && (local.HasValue == local2.HasValue)))
+                if ((this._threatType != value))
                 {
                     this.SendPropertyChanging();
                     this._threatType = value;
@@ -341,11 +325,9 @@ namespace Common.Threat
             }
             set
             {
-                DateTime? local = this._timestamp;
-                DateTime? local2 = value;
                 // A change is raised when exactly one side is null, or when both have values that
                 // differ. Two nulls count as equal.
-                if (!((local.HasValue == local2.HasValue) && ((!local.HasValue) || (!local2.HasValue) || (local.GetValueOrDefault() == local2.GetValueOrDefault()))))
+                if ((this._timestamp != value))
                 {
                     this.SendPropertyChanging();
                     this._timestamp = value;
@@ -354,11 +336,9 @@ namespace Common.Threat
             }
         }
         #region events
-#pragma warning disable 109
         public event PropertyChangingEventHandler PropertyChanging;
         public event PropertyChangedEventHandler PropertyChanged;
 
-#pragma warning restore
 #endregion
         /// <summary>
         /// The handler is copied to a local first, so the null check and the call use the same
@@ -452,7 +432,7 @@ namespace Common.Threat
                     var SelectQuery = from b in db.ThreatEvent where b.ThreatEventID == this.ThreatEventID select b;
                     // Only an exact single match is updated. No row, or several rows with this id,
                     // returns false without writing.
-                    if ((SelectQuery.Count()).Equals(0) || (SelectQuery.Count()) > 1)
+                    if (SelectQuery.Count().Equals(0) || SelectQuery.Count() > 1)
                         return false;
                     ThreatEventObject ThreatObject = SelectQuery.First();
                     if (ThreatObject != null)
@@ -465,14 +445,14 @@ namespace Common.Threat
                         // .Value throws when the field is null on this instance. The outer catch
                         // then returns false and nothing is saved, so every one of these fields
                         // must be set before calling.
-                        ThreatObject.TimeStamp = new DateTime?(this.TimeStamp.Value);
-                        ThreatObject.FileType = new int?(this.FileType.Value);
-                        ThreatObject.SourceType = new int?(this.SourceType.Value);
-                        ThreatObject.ThreatType = new int?(this.ThreatType.Value);
-                        ThreatObject.AlertType = new int?(this.AlertType.Value);
-                        ThreatObject.IsMitigated = new int?(this.IsMitigated.Value);
-                        ThreatObject.Score = new int?(this.Score.Value);
-                        ThreatObject.IsProcessed = new bool?(this.IsProcessed.Value);
+                        ThreatObject.TimeStamp = this.TimeStamp.Value;
+                        ThreatObject.FileType = this.FileType.Value;
+                        ThreatObject.SourceType = this.SourceType.Value;
+                        ThreatObject.ThreatType = this.ThreatType.Value;
+                        ThreatObject.AlertType = this.AlertType.Value;
+                        ThreatObject.IsMitigated = this.IsMitigated.Value;
+                        ThreatObject.Score = this.Score.Value;
+                        ThreatObject.IsProcessed = this.IsProcessed.Value;
                     }
                     try
                     {
