@@ -22,7 +22,7 @@ namespace SentinelUI
         /// raised from another session is seen here.
         /// </summary>
         private const string QUIT_EVENT_NAME = @"Global\SentinelUIClose";
-        private static Common.AsyncPipes.NamedPipeStreamClient communicatorPipeServer = null;
+        private static Common.AsyncPipes.NamedPipeStreamClient communicatorPipeClient = null;
 
         /// <summary>
         /// State change delegate definition
@@ -169,17 +169,17 @@ namespace SentinelUI
             
             // The pipe is wired now but started only after the main window is set, because every
             // dispatch goes through Core.CurrentWindow.
-            communicatorPipeServer = new Common.AsyncPipes.NamedPipeStreamClient("com_ui_notifications", PipeDirection.In);
-            communicatorPipeServer.OnDisconnect += (() =>
+            communicatorPipeClient = new Common.AsyncPipes.NamedPipeStreamClient("com_ui_notifications", PipeDirection.In);
+            communicatorPipeClient.OnDisconnect += (() =>
             {
                 // for some reason communicator pipe disconnected
                 this.currentState = States.RemoveFlag(this.currentState, TrayState.OnlineFlag);
                 this.currentState = States.AddFlag(this.currentState, TrayState.OfflineFlag);
             });
-            communicatorPipeServer.MessageReceived += this.pipeServer_MessageReceived;
+            communicatorPipeClient.MessageReceived += this.pipeClient_MessageReceived;
             Core.AfterInitialization += () =>
             {
-                communicatorPipeServer.Start();
+                communicatorPipeClient.Start();
             };
 
             // OpenExisting throws until the event exists, so this thread retries every 3 s (3000
@@ -270,7 +270,7 @@ namespace SentinelUI
             mutex.ReleaseMutex();
         }
 
-        private void pipeServer_MessageReceived(Object sender, Common.AsyncPipes.MessageEventArgs args)
+        private void pipeClient_MessageReceived(Object sender, Common.AsyncPipes.MessageEventArgs args)
         {            
             
             try
@@ -401,7 +401,7 @@ namespace SentinelUI
         private static void DispatchResetHistoryNotification(ResetHistoryNotification notification)
         {
             // There is no local try here, so exceptions reach the catch in
-            // pipeServer_MessageReceived.
+            // pipeClient_MessageReceived.
             Core.CurrentWindow.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal,
                 new uiThreatHistoryChanger(Core.CurrentWindow.resetHistory));
         }
