@@ -1,5 +1,5 @@
 // Stand-in for DbLinq's DataContext (namespace DbLinq.Data.Linq), the LINQ data context that the
-// entity mappings of 002_Common were made for; no registry serves DbLinq. It holds only the
+// entity mappings of Common were made for; no registry serves DbLinq. It holds only the
 // members that the stores call. Tables and columns come from the entities' System.Data.Linq.Mapping
 // attributes, every command goes through the connection it is handed, and values go in as
 // parameters.

@@ -1,4 +1,4 @@
-// Stand-in for the security agent service that the tray program (001_SentinelUI) listens to. It is
+// Stand-in for the security agent service that the tray program (SentinelUI) listens to. It is
 // a plain console program, not the service: it serves the pipe com_ui_notifications in the framing
 // of Common.AsyncPipes (a 4-byte little-endian length, then the bytes) and sends one notification,
 // built from the structs of NotificationMessages.cs, for each line typed on its standard input.
